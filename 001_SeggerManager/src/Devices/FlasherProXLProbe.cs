@@ -942,7 +942,7 @@ namespace SeggerManager.Devices
                             // chunks are written contiguously from 0. For example, a 1300-byte
                             // file is written at offsets 0, 512 and 1024 with lengths 512, 512 and
                             // 276.
-                            WriteFileChunkRetried(totalWrittenBytes, currentData, currentData.Length);
+                            WriteFileChunkRetried(totalWrittenBytes, currentData);
                             // The CRC is updated only after the chunk has been written, so it
                             // covers exactly the bytes the probe accepted.
                             algorithm.Append(currentData);

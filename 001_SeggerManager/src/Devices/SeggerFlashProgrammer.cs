@@ -449,7 +449,7 @@ namespace SeggerManager.Devices
             // This runs before IsConnected is set, but the connected event from the handler may
             // already have set it. The status query depends on that, because TryOpenFile and the
             // send path check the handler, not IsConnected.
-            if (CommunicationType is not SeggerCommunicationType.RS232)
+            if (CommunicationType is not SeggerCommunicationType.Serial)
             {
                 return;
             }
@@ -1046,7 +1046,7 @@ namespace SeggerManager.Devices
 
                 // The third argument fills the retries parameter, not a length, so each chunk gets
                 // as many attempts as its length: 512 for a full chunk.
-                WriteFileChunkRetried(fileSize, chunk, chunk.Length);
+                WriteFileChunkRetried(fileSize, chunk);
                 crc32Algorithm.Append(chunk);
                 fileSize += chunk.Length;
             }

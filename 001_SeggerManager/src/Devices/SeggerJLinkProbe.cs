@@ -389,16 +389,16 @@ namespace SeggerManager.Devices
                 var files=new List<string>();
                 foreach(var range in JLinkBackup.Ranges)
                 {
-                    var backupPath=Path.Combine(this.LastBackupDirectory,range.name);
+                    var backupPath=Path.Combine(this.LastBackupDirectory,range.File);
                     files.Add(backupPath);
-                    Log.Debug("Reading backup range {RangeName} at {Address} for {LengthBytes} bytes into {BackupPath}", range.name, range.address, range.length, backupPath);
+                    Log.Debug("Reading backup range {RangeName} at {Address} for {LengthBytes} bytes into {BackupPath}", range.File, range.Start, range.Length, backupPath);
                     // Addresses use 8 hex digits and lengths use minimal hex. For example, address
                     // 4096 with length 256 gives "0x00001000 0x100".
-                    var command=string.Create(CultureInfo.InvariantCulture,$"init; reset init; dump_image {QuoteTclPath(backupPath)} 0x{range.address:X8} 0x{range.length:X}");
-                    SeggerOperationContext.OpenOcdEvidence?.BeginPhase("Backup " + range.name);
+                    var command=string.Create(CultureInfo.InvariantCulture,$"init; reset init; dump_image {QuoteTclPath(backupPath)} 0x{range.Start:X8} 0x{range.Length:X}");
+                    SeggerOperationContext.OpenOcdEvidence?.BeginPhase("Backup " + range.File);
                     // A file whose size differs from the range length counts as an incomplete read
                     // and stops the backup.
-                    await this.ExecuteAsync(command,linked.Token).ConfigureAwait(false); if(new FileInfo(backupPath).Length!=range.length) throw new InvalidDataException("Incomplete backup: "+backupPath);
+                    await this.ExecuteAsync(command,linked.Token).ConfigureAwait(false); if(new FileInfo(backupPath).Length!=range.Length) throw new InvalidDataException("Incomplete backup: "+backupPath);
                     this.CompletedBackupRanges=this.CompletedBackupRanges+1; SeggerOperationContext.OpenOcdEvidence?.CompletePhase();Log.Debug("Completed {CompletedBackupRanges} backup ranges; recovery directory {RecoveryDirectory}", this.CompletedBackupRanges, this.LastBackupDirectory);
                 }
                 // The merge takes exactly four range files in JLinkBackup.Ranges order: main,

@@ -48,7 +48,9 @@ internal static class JLinkProbeLock
                 Serilog.Log.Debug("Acquired machine J-Link probe lock {LockPath} in {ElapsedMilliseconds} ms", path, timer.Elapsed.TotalMilliseconds);
                 return new ProbeLease(stream, path);
             }
-            catch (IOException exception) when ((exception.HResult & 0xFFFF) is 32 or 33)
+            // Windows reports a sharing or lock violation (32, 33); Unix reports the held lock as
+            // EWOULDBLOCK, whose plain HResult is 11.
+            catch (IOException exception) when ((exception.HResult & 0xFFFF) is 32 or 33 || exception.HResult == 11)
             {
                 // Logs the wait once per acquisition, not on every 100 ms retry.
                 ReportContention(path, ref contentionReported);

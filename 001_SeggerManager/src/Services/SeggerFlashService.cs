@@ -716,7 +716,7 @@ namespace SeggerManager.Services
             Log.Information("Updating file '{FlasherFilepath}' for flasher programmer in nest {Nest}...", sourceFilepath, nestIndex+1);
             // The old file is deleted before uploading. A failed delete throws, so the caller
             // moves this nest to Error instead of uploading over it.
-            if (!programmer.TryDeleteFile(flasherFilepath, recursive:false))
+            if (!programmer.TryDeleteFile(flasherFilepath, logError:false))
             {
                 throw new System.InvalidOperationException($"Could not delete file with path '{flasherFilepath}'.");
             }

@@ -8,7 +8,6 @@ using SeggerManager.Devices;
 using SeggerManager.Enums;
 using SeggerManager.Helpers;
 using SeggerManager.Models;
-using SeggerManager.Services.Factories;
 using SeggerManager.Services.Interfaces;
 using SeggerManager.Services.Models;
 using SeggerManager.Settings;

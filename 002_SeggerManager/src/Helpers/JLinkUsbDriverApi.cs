@@ -8,14 +8,6 @@ using Microsoft.Win32.SafeHandles;
 
 namespace SeggerManager.Helpers;
 
-internal sealed record JLinkUsbDevice(
-    string InstanceId,
-    string Service,
-    string Provider,
-    string Version,
-    string Inf,
-    uint ProblemCode);
-
 [SupportedOSPlatform("windows")]
 internal sealed class WindowsJLinkUsbDriverApi : IJLinkUsbDriverApi
 {

@@ -1,7 +1,6 @@
 using IDEA.CommonModels.Interfaces;
 using SeggerManager.Devices;
 using SeggerManager.Services.Enums;
-using SeggerManager.Services.Factories;
 using SeggerManager.Services.Interfaces;
 using System;
 
