@@ -247,7 +247,7 @@ namespace SeggerManager.Devices
             // clear-and-retry path.
             Exception ex = errorCode == FlasherProXLErrorCode.Busy
                 ? new FlasherProXLDeviceNotReadyException("FlasherProXL probe is busy.")
-                : new FlasherProXLUndefinedCommandException($"Response NACK received. Error code: '{errorCode:X4}'.");
+                : new FlasherProXLUndefinedCommandException($"Response NACK received. Error code: '{(byte)errorCode:X4}'.");
 
             throw ex;
 

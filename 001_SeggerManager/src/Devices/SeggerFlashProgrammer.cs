@@ -1813,7 +1813,7 @@ namespace SeggerManager.Devices
                 var errorCode = errorMatch.Groups[0].Value.Parse<SeggerErrorCode>();
                 Exception retryOrException = errorCode == SeggerErrorCode.Busy ?
                                                    new DeviceNotReadyException("Segger is busy.") :
-                                                   new UndefinedCommandException($"Response NACK received. Error code: '{errorCode:X4}'.");
+                                                   new UndefinedCommandException($"Response NACK received. Error code: '{(byte)errorCode:X4}'.");
                 throw retryOrException;
             }
 
