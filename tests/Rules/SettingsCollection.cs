@@ -10,7 +10,7 @@ namespace SeggerManager.UnitTests.Rules;
 [CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class SettingsCollection
 {
-    public const string Name = "Rules settings";
+    public const string Name = "Station settings";
 
     /// <summary>Writes the settings JSON to a temp file and initializes the settings from it.</summary>
     public static void Use(string json)
