@@ -23,7 +23,7 @@ internal static class JLinkDriverWorker
         return await RunAsync(info, payload, TimeSpan.FromMinutes(2), token).ConfigureAwait(false);
     }
 
-    private static async Task StopAsync(Process process)
+    internal static async Task StopAsync(Process process)
     {
         if (process.HasExited) return;
         // Kills the whole tree so helper processes the worker started do not outlive it.

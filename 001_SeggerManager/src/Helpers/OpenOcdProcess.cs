@@ -39,18 +39,6 @@ internal static class OpenOcdProcess
         return exception;
     }
 
-    private static async Task StopAsync(Process process)
-    {
-        if (process.HasExited) return;
-        // Kills the whole tree so helper processes the tool started do not outlive it.
-        try { process.Kill(entireProcessTree: true); }
-        catch (InvalidOperationException) when (process.HasExited) { return; }
-        using var cleanup = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-        // A process that does not exit within five seconds surfaces as OperationCanceledException
-        // from this wait.
-        await process.WaitForExitAsync(cleanup.Token).ConfigureAwait(false);
-    }
-
     /// <summary>
     /// Runs a tool with both streams captured through ToolOutputCapture and returns its exit code
     /// and output (stdout, then stderr). On timeout or cancellation the process tree is killed and
@@ -80,7 +68,7 @@ internal static class OpenOcdProcess
                 ? new OperationCanceledException($"{tool} run canceled; process tree terminated.", exception, token)
                 : new TimeoutException($"{tool} exceeded {timeout}; process tree terminated.", exception);
         }
-        finally { await StopAsync(process).ConfigureAwait(false); }
+        finally { await JLinkDriverWorker.StopAsync(process).ConfigureAwait(false); }
         // After a kill the pipes close with the tree; the wait is bounded in case a process outside
         // the tree still holds them.
         string standardOutput = await stdout.WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
