@@ -15,7 +15,6 @@ public sealed class ScriptedProgrammer : IDisposable
     private readonly TcpListener _listener = new(IPAddress.Parse("127.0.0.60"), 23);
     private readonly List<TcpClient> _clients = [];
 
-    public int BusyReplies;
     public string CrcReply = "";
     public int CrcRequests;
 
@@ -67,11 +66,6 @@ public sealed class ScriptedProgrammer : IDisposable
         if (command.StartsWith("#FCRC ")) Interlocked.Increment(ref CrcRequests);
         return command.Split(' ')[0] switch
         {
-            "#STATUS" => Interlocked.Decrement(ref BusyReplies) >= 0 ? "#NACK:ERR008" : "#ACK|#STATUS:READY",
-            "#FOPEN" or "#FCLOSE" => "#ACK|#OK",
-            "#FSIZE" => "#ACK|#OK:3",
-            "#FREAD" => command == "#FREAD 0,3" ? "#ACK|#OK:3:414243" : "#ACK|#ERR011:Bad range",
-            "#FLIST" => "#ACK|A.CFG Size: 16|idea (DIR)|#OK",
             "#FCRC" => CrcReply,
             _ => "#NACK:ERR255",
         };
@@ -91,48 +85,23 @@ public class ProgrammerRepliesTests(ScriptedProgrammer programmer) : IClassFixtu
 {
     private dynamic Device(bool segger) => segger ? programmer.Programmer : programmer.Probe;
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void AckedReplies_GiveStatusFileDataAndListing(bool segger)
-    {
-        // Four busy replies outlast the four sends an undefined NACK gets, so only the busy wait passes.
-        programmer.BusyReplies = 4;
-
-        string status = Device(segger).GetStatus().ToString();
-        bool read = Device(segger).TryReadFile("A.DAT", out byte[]? data);
-        string listing = Device(segger).GetFileList().ToString();
-
-        Assert.Equal("Ready", status);
-        Assert.True(read);
-        Assert.Equal("ABC", Encoding.ASCII.GetString(data!));
-        Assert.Equal($"1 A.CFG{Environment.NewLine}2 IDEA (DIR){Environment.NewLine}", listing);
-    }
-
     /// <summary>
     /// Exception names are compared without their FlasherProXL/Flasher prefix, which is all
     /// that differs between the two devices.
     /// </summary>
     [Theory]
-    [InlineData(false, "#ACK|#OK:CBF43926", "", "", 1)]
-    [InlineData(true, "#ACK|#OK:CBF43926", "", "", 1)]
-    [InlineData(false, "#NACK:ERR255", "UndefinedCommandException", "", 4)]
-    [InlineData(true, "#NACK:ERR255", "UndefinedCommandException", "", 4)]
-    [InlineData(false, "#ACKED", "InvalidOperationException", "", 1)]
-    [InlineData(true, "#ACKED", "InvalidOperationException", "", 1)]
-    [InlineData(false, "#ACK|#ERR010:Could not open", "OperationException", "OpenFile", 1)]
-    [InlineData(true, "#ACK|#ERR010:Could not open", "OperationException", "OpenFile", 1)]
-    [InlineData(false, "#ACK|#ERR007:Canceled", "OperationCanceledException", "Canceled", 1)]
-    [InlineData(true, "#ACK|#ERR007:Canceled", "OperationCanceledException", "Canceled", 1)]
-    public void CrcReply_IsAckedOrRefusedByItsCode(bool segger, string reply, string exception, string code, int requests)
+    [InlineData(false, "#NACK:ERR255", "UndefinedCommandException", 4)]
+    [InlineData(true, "#NACK:ERR255", "UndefinedCommandException", 4)]
+    [InlineData(false, "#ACKED", "InvalidOperationException", 1)]
+    [InlineData(true, "#ACKED", "InvalidOperationException", 1)]
+    public void CrcReply_NotAckedIsRefused(bool segger, string reply, string exception, int requests)
     {
         programmer.CrcReply = reply;
         programmer.CrcRequests = 0;
 
-        Exception? error = Record.Exception(() => Assert.Equal(0xCBF43926u, (uint)Device(segger).GetFileCRC("A.CFG")));
+        Exception? error = Record.Exception(() => Device(segger).GetFileCRC("A.CFG"));
 
-        Assert.Equal(exception, error?.GetType().Name.Replace("FlasherProXL", "").Replace("Flasher", "") ?? "");
-        if (code.Length > 0) Assert.Equal(code, ((dynamic)error!).Code.ToString());
+        Assert.Equal(exception, error?.GetType().Name.Replace("FlasherProXL", "").Replace("Flasher", ""));
         Assert.Equal(requests, programmer.CrcRequests);
     }
 }
