@@ -227,10 +227,6 @@ namespace IDEA.Comm.Uart
             _port.Open();
         }
 
-        public string PortName => _port.PortName;
-
-        public int Baudrate => _port.BaudRate;
-
         /// <summary>Milliseconds to wait for data.</summary>
         public int ReadTimeout
         {

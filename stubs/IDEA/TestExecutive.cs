@@ -44,10 +44,7 @@ namespace IDEA.TestExecutive.Core.Exceptions
 {
     /// <summary>A required step parameter is missing.</summary>
     public class StepParameterNotFoundException(string parameterName)
-        : Exception($"Step parameter '{parameterName}' not found.")
-    {
-        public string ParameterName { get; } = parameterName;
-    }
+        : Exception($"Step parameter '{parameterName}' not found.");
 }
 
 namespace IDEA.TestExecutive.Core.Models
@@ -56,8 +53,6 @@ namespace IDEA.TestExecutive.Core.Models
     public class StepExecutionInput(IEnumerable<StepParameter> parameters)
     {
         private readonly List<StepParameter> _parameters = [.. parameters];
-
-        public IReadOnlyList<StepParameter> Parameters => _parameters;
 
         /// <summary>The parameter with that name; a missing one throws when required, else gives null.</summary>
         public StepParameter? GetStepParameter(string name, bool required)
@@ -149,8 +144,6 @@ namespace IDEA.TestExecutive.CoreBO.Services
     {
         private readonly List<object> _services = [.. services];
 
-        public void Register(object service) => _services.Add(service);
-
         /// <summary>Opens every device service's devices from the station's descriptors.</summary>
         public void OpenAllDevices(IEnumerable<IEditableHardwareDescriptor> descriptors)
         {
@@ -212,10 +205,7 @@ namespace IDEA.TestExecutive.DB
 {
     /// <summary>A column the table lacks was read.</summary>
     public class ColumnNotFoundException(string columnName)
-        : Exception($"Column '{columnName}' not found.")
-    {
-        public string ColumnName { get; } = columnName;
-    }
+        : Exception($"Column '{columnName}' not found.");
 
     /// <summary>A model row: id, name and its parameter columns.</summary>
     public record ModelRow(int Id, string Name, IReadOnlyDictionary<string, string?> Parameters) : ITEReadableModel;
@@ -234,10 +224,6 @@ namespace IDEA.TestExecutive.DB
         {
             _columns = new HashSet<string>(columns, StringComparer.OrdinalIgnoreCase);
         }
-
-        public IReadOnlyCollection<string> Columns => _columns;
-
-        public IReadOnlyList<ModelRow> Rows => _rows;
 
         /// <summary>Adds a row; a parameter naming a column the table lacks, or an id already present, throws.</summary>
         public ModelRow AddModel(int id, string name, IReadOnlyDictionary<string, string?> parameters)
