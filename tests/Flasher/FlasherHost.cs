@@ -25,15 +25,7 @@ public sealed class FlasherStandIn : IDisposable
     {
         Address = address;
         Store = Directory.CreateTempSubdirectory("flasher-store-").FullName;
-        string baseDirectory = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-        string configuration = Path.GetFileName(Path.GetDirectoryName(baseDirectory)!);
-        string root = baseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs", "FlasherProXL")))
-        {
-            root = Path.GetDirectoryName(root) ?? throw new DirectoryNotFoundException("stubs/FlasherProXL not found above the test output.");
-        }
-
-        string program = Path.Combine(root, "stubs", "FlasherProXL", "bin", configuration, "net10.0", "FlasherProXL.dll");
+        string program = Path.Combine(RepositoryPaths.BuildOutput("stubs/FlasherProXL"), "FlasherProXL.dll");
         _process = Start("dotnet", program, "--store", Store, "--memory", $"{memory}", "--address", address, "--operation-ms", $"{operationMs}");
         string? line = _process.StandardOutput.ReadLine();
         if (line?.StartsWith("Listening on") != true)

@@ -27,9 +27,7 @@ public sealed class JLinkFixture : IDisposable
     public static readonly byte[] WorkData = Encoding.ASCII.GetBytes("WORK-DATA-000001");
 
     public string Root { get; } = Directory.CreateTempSubdirectory("jlink-tests-").FullName;
-    public string RepositoryRoot { get; } = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
-    public string Configuration { get; } = Path.GetFileName(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..")));
-    public string OpenOcdExe => Path.Combine(RepositoryRoot, "stubs/OpenOcd/bin", Configuration, "net10.0/openocd");
+    public string OpenOcdExe => Path.Combine(RepositoryPaths.BuildOutput("stubs/OpenOcd"), "openocd");
     public string SettingsPath => Path.Combine(Root, "settings.json");
     public string MainHex => Path.Combine(Root, "main.hex");
     public string WorkHex => Path.Combine(Root, "work.hex");
@@ -53,7 +51,7 @@ public sealed class JLinkFixture : IDisposable
             ["jLinkPro"] = new JObject
             {
                 ["openOcdExePath"] = OpenOcdExe,
-                ["scriptsPath"] = Path.Combine(RepositoryRoot, "stubs/OpenOcd/scripts"),
+                ["scriptsPath"] = Path.Combine(RepositoryPaths.Root, "stubs/OpenOcd/scripts"),
                 ["sRecordExePath"] = "/usr/bin/srec_cat",
                 ["driverInfPath"] = inf,
                 ["driverInfSha256"] = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(inf))),

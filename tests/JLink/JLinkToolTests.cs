@@ -21,7 +21,7 @@ public class JLinkToolTests(JLinkFixture fixture) : IClassFixture<JLinkFixture>
     [Fact]
     public void Job17_DriverWorkerRefusesToInstallOutsideWindows()
     {
-        var worker = Path.Combine(fixture.RepositoryRoot, "001_SeggerManager/bin", fixture.Configuration, "net10.0/driver-worker/SeggerManager.DriverWorker.dll");
+        var worker = Path.Combine(RepositoryPaths.BuildOutput("001_SeggerManager"), "driver-worker/SeggerManager.DriverWorker.dll");
         var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         info.ArgumentList.Add(worker);
         using var process = Process.Start(info)!;

@@ -11,16 +11,10 @@ public sealed class ToolHelperTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    /// <summary>Intel HEX text: an extended linear address record, one data record, EOF.</summary>
     private string Hex(string name, uint address, params byte[] data)
     {
-        static string Record(int type, int offset, byte[] bytes)
-        {
-            byte[] body = [(byte)bytes.Length, (byte)(offset >> 8), (byte)offset, (byte)type, .. bytes];
-            return $":{Convert.ToHexString(body)}{(byte)-body.Sum(value => value):X2}\n";
-        }
         string path = Path.Combine(_folder, name);
-        File.WriteAllText(path, Record(4, 0, [(byte)(address >> 24), (byte)(address >> 16)]) + Record(0, (int)(address & 0xFFFF), data) + Record(1, 0, []));
+        File.WriteAllText(path, JLink.JLinkFixture.IntelHex(address, data));
         return path;
     }
 
