@@ -1044,8 +1044,6 @@ namespace SeggerManager.Devices
                     break;
                 }
 
-                // The third argument fills the retries parameter, not a length, so each chunk gets
-                // as many attempts as its length: 512 for a full chunk.
                 WriteFileChunkRetried(fileSize, chunk);
                 crc32Algorithm.Append(chunk);
                 fileSize += chunk.Length;
