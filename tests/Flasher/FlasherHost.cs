@@ -58,13 +58,13 @@ public sealed class FlasherStandIn : IDisposable
         }
     }
 
-    /// <summary>Joins a pty to the stand-in's port with socat, as a serial line; gives the pty's path.</summary>
-    public string StartSerial(string name)
+    /// <summary>Joins a pty to the stand-in's port, or to another socat peer, with socat, as a serial line; gives the pty's path.</summary>
+    public string StartSerial(string name, string? peer = null)
     {
         string link = $"/tmp/segger-test-flasher-{name}";
         _links.Add(link);
         File.Delete(link);
-        _bridges.Add(Start("socat", $"pty,link={link},raw,echo=0", $"tcp:{Address}:23"));
+        _bridges.Add(Start("socat", $"pty,link={link},raw,echo=0", peer ?? $"tcp:{Address}:23"));
         Stopwatch waited = Stopwatch.StartNew();
         while (!File.Exists(link))
         {

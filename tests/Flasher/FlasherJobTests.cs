@@ -192,13 +192,14 @@ public sealed class FlasherJobTests : IClassFixture<FlasherJobStandIns>
         string other = host.SourceFile("F8.BIN", FlasherHost.Bytes(5000, 8));
 
         device.CreateDirectory("FILES");
+        device.CreateDirectory("ERRLOGS");
         uint crc = 0;
         Assert.True(device.UploadFile(source, "FILES/F7.BIN", out crc));
 
         Assert.Equal(FlasherCrc32Algorithm.GetCrc32(source, out _), crc);
         Assert.Equal(content, File.ReadAllBytes(_a.StorePath("FILES/F7.BIN")));
         FlasherFileInfoList files = device.GetFileList();
-        Assert.True(files.ContainsFileOrDirectory("FILES") && files.ContainsFileOrDirectory("files/f7.bin"));
+        Assert.True(files.ContainsFileOrDirectory("FILES") && files.ContainsFileOrDirectory("files/f7.bin") && files.ContainsFileOrDirectory("ERRLOGS"));
         int size = 0;
         Assert.True(device.TryGetFileSize("FILES/F7.BIN", out size));
         Assert.Equal(5000, size);

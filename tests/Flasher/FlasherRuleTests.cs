@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using IDEA.Hardware.Devices;
 using SeggerManager.Enums;
 using SeggerManager.Exceptions;
+using SeggerManager.Models.Communication;
 using Xunit;
 
 namespace SeggerManager.UnitTests.Flasher;
@@ -102,5 +104,37 @@ public sealed class FlasherRuleTests : IClassFixture<FlasherRuleStandIn>
         Assert.IsType(twin ? typeof(FlasherProXLOperationException) : typeof(FlasherOperationException), error);
         Assert.Equal("OpenFile", ((dynamic)error).Code.ToString());
         Assert.Equal("ERR010:Could not open files IDEA/NONE.CFG and IDEA/NONE.DAT", error.Message);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void SerialProgrammerAnsweringAtNoBaudrateIsLeftClosed(bool twin)
+    {
+        using FlasherHost host = new(twin);
+        List<string> events = [];
+        host.Service.OnDeviceOpenError += (_, e) => events.Add(((DeviceErrorEventArgs)e).Exception.Message);
+
+        // The peer answers every command, at every baudrate tried, with a line that is no ACK.
+        host.Open($"RS232:{_c.StartSerial($"noack-{twin}", "EXEC:yes #NO")}:115200");
+
+        Assert.Equal(["Could not ensure communication with the flasher device. Verify connection properties."], events);
+        Assert.False(host.Service.GetDeviceList().Single().IsConnected);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void SerialHandlerKeepsTheBaudrateItMovedTo(bool twin)
+    {
+        string port = _c.StartSerial($"baud-{twin}");
+        dynamic serial = twin ? new FlasherProXLSerialHandler(port, 115200) : new SeggerSerialHandler(port, 115200);
+        using IDisposable disposed = serial;
+        serial.Connect();
+        serial.SetNewBaudrate(9600);
+        serial.Kill();
+        serial.Connect();
+
+        Assert.Equal($"{port}:9600", (string)serial.GetConnectionData());
     }
 }

@@ -81,4 +81,27 @@ public class JLinkRuleTests(JLinkFixture fixture) : IClassFixture<JLinkFixture>
         Assert.StartsWith("Backup output must use the .hex extension.", station.Run(station.JLink, "JLinkMergeBackup", source).Details);
         Assert.False(File.Exists(output));
     }
+
+    [Fact]
+    public async Task KillWhileAConnectWaitsLeavesTheProbeToReconnect()
+    {
+        using var station = new JLinkStation(fixture);
+        var machineLock = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SeggerManager", "jlink-access.lock");
+        Task first, second, kill;
+        // The first connect holds the probe gate while it waits for the machine lock; the second
+        // connect and the kill queue behind it, in that order.
+        using (new FileStream(machineLock, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+        {
+            first = station.Probe.ConnectAsync();
+            second = station.Probe.ConnectAsync();
+            kill = station.Probe.KillAsync();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+        }
+        await second;
+        await kill;
+
+        Assert.False(station.Probe.IsConnected);
+        await station.Probe.MergeAndLoadFirmwareAsync(1, fixture.MainHex, fixture.WorkHex);
+        Assert.Equal(1, station.Probe.LoadedModelId);
+    }
 }

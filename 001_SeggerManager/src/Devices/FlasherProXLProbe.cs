@@ -87,7 +87,7 @@ namespace SeggerManager.Devices
         private static readonly IReadOnlyList<int> _typicalSerialBaudrates =
             [
                 9600,
-                14_000,
+                14_400,
                 19200,
                 38400,
                 57600,
@@ -416,8 +416,10 @@ namespace SeggerManager.Devices
 
             // The handler's OnConnected event may already have set IsConnected. Verification runs
             // first, so a serial probe at the wrong baudrate is corrected or rejected before the
-            // device is marked as connected.
-            VerifyConnection();
+            // device is marked as connected. A probe that cannot be reached is killed, so the port
+            // is closed and the connection properties can be set again.
+            try { VerifyConnection(); }
+            catch { Kill(); throw; }
             IsConnected = true;
         }
 
@@ -1446,12 +1448,13 @@ namespace SeggerManager.Devices
                 }
 
                 //if Error was received, we stop reading.
-                if (currentString.Contains(_errorResponse))
+                // Only a line in the error format counts; a data line that merely contains ERR,
+                // such as a file name, does not.
+                if (_errorResponseRegex.IsMatch(currentString))
                 {
                     // A Canceled error code throws FlasherProXLOperationCanceledException right
                     // here, whatever throwImmediately says. Every other recognised code is
-                    // returned and handled by the polling above. A line containing ERR that does
-                    // not match the error pattern throws InvalidOperationException at once.
+                    // returned and handled by the polling above.
                     responseException = BuildAndThrowFlasherProXLException(currentString, commandSent);
 
                     ThrowIfRequested(responseException, throwImmediately);

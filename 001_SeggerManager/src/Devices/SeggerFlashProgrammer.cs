@@ -47,7 +47,7 @@ namespace SeggerManager.Devices
         /// <summary>
         /// Serial baudrates tried when the programmer does not respond at the target baudrate.
         /// </summary>
-        private static readonly IReadOnlyList<int> _typicalSerialBaudrates = new List<int>() { 9600, 14000, 19200, 38400, 57600, 115200, 230400, 460800 };
+        private static readonly IReadOnlyList<int> _typicalSerialBaudrates = new List<int>() { 9600, 14400, 19200, 38400, 57600, 115200, 230400, 460800 };
 
         /// <summary>
         /// Number of retries when attempting to write a data chunk.
@@ -436,7 +436,10 @@ namespace SeggerManager.Devices
                 throw new InvalidOperationException("Could not connect to segger flash programming.");
             }
 
-            VerifyConnection();
+            // A programmer that cannot be reached is killed, so the port is closed and the
+            // connection properties can be set again.
+            try { VerifyConnection(); }
+            catch { Kill(); throw; }
             IsConnected = true;
         }
 
@@ -1589,12 +1592,12 @@ namespace SeggerManager.Devices
                     Log.Debug("Received from flasher @ {CommData}: {Payload}", GetConnectionData(), response.TrimEnd());
                 }
 
-                // Any line containing "ERR" is treated as an error, even in the middle of data
-                // lines.
-                if (response.Contains(_errorResponse))
+                // A line in the error format ("ERRnnn:text") is an error, even in the middle of
+                // data lines; a data line that only contains "ERR", such as a file name, is not.
+                if (_errorResponseRegex.IsMatch(response))
                 {
-                    // The builder throws directly for a cancel or for a line that does not match
-                    // the error format, so those skip the wait-for-ready path.
+                    // The builder throws directly for a cancel, so it skips the wait-for-ready
+                    // path.
                     resultError = BuildAndThrowSeggerException(response, commandSent);
                     if (throwImmediately)
                     {

@@ -230,8 +230,10 @@ namespace SeggerManager.Devices
             lock (this._lifecycleLock) { this._lifetime?.Cancel(); }
             await WaitForProbeAsync().ConfigureAwait(false);
             // The token is disposed and cleared only while the gate is held, so no operation still
-            // links to it. A later operation must Connect again, which creates a new token.
-            try { lock (this._lifecycleLock) { this._lifetime?.Dispose(); this._lifetime = null; } }
+            // links to it. A Connect that held the gate meanwhile may have marked the adapter
+            // connected again, so it is marked disconnected here too; a later operation then
+            // connects again, which creates a new token.
+            try { this.IsConnected = false; lock (this._lifecycleLock) { this._lifetime?.Dispose(); this._lifetime = null; } }
             finally { this.CompleteArtifactUse(); _probeAccess.Release(); Log.Debug("Released in-process J-Link probe access for {ProbeSerial}", this._descriptor.SerialNumber); }
         }
 

@@ -37,7 +37,7 @@ namespace SeggerManager.Helpers
             if (!File.Exists(commandFilePath))
                 throw new FileNotFoundException("Could not locate Command File in path: " + commandFilePath);
 
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo =
                 {

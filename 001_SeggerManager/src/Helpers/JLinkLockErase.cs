@@ -75,7 +75,7 @@ namespace SeggerManager.Helpers
 
             string speedInKhz = numericValueMatch.Value;
 
-            Process process = new Process() { StartInfo = { FileName = ExePath } };
+            using Process process = new Process() { StartInfo = { FileName = ExePath } };
             // The command file path is quoted so paths with spaces survive, while the speed is
             // always digits and needs no quoting.
             process.StartInfo.Arguments = $"-device {deviceName} -if JTAG -speed {speedInKhz} -jtagconf -1,-1 -autoconnect 1 -nogui {(noGUI ? "1" : "0")} -CommandFile \"{commandFilePath}\"";
@@ -88,6 +88,7 @@ namespace SeggerManager.Helpers
             // Reading to end blocks until the tool closes its output; the exit code is not
             // checked, so a failed erase only shows in the printed text.
             Console.WriteLine(process.StandardOutput.ReadToEnd());
+            process.WaitForExit();
         }
     }
 }

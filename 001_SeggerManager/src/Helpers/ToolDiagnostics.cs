@@ -49,10 +49,11 @@ namespace SeggerManager.Helpers
             if (safe.Length > mustRetain)
             {
                 // A pathological complete line must not force a complete string copy.
-                // Retain the most recent command/protocol context within the fixed budget.
+                // Retain the most recent command/protocol context within the fixed budget, ended
+                // by its own line break so the next line is not joined onto it.
                 output.Clear();
                 output.AppendLine(TruncationMarker);
-                output.Append(safe.AsSpan(safe.Length - mustRetain));
+                output.Append(safe.AsSpan(safe.Length - mustRetain + Environment.NewLine.Length)).AppendLine();
                 return;
             }
 

@@ -192,8 +192,9 @@ namespace SeggerManager.Services
             }
 
             // This single-probe path checks responsiveness here, and ApplyFlasherProXLProbeModel
-            // checks it again before updating.
-            if (!IsDeviceResponding(updateSet.Probe, 5000))
+            // checks it again before updating. The probe is asked directly, so the failure is
+            // recorded and logged once, below.
+            if (!probe.IsDeviceResponding(5000))
             {
                 SeggerOperationContext.RecordFailureDetail($"FlasherProXL probe at {probe.GetConnectionData()} is not responding.");
                 // Inside an owned operation, the failure is recorded on the context and logged

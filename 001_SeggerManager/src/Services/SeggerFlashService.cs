@@ -337,9 +337,9 @@ namespace SeggerManager.Services
             // The programmer is polled for up to 5000 ms. A device that does not answer returns
             // false before any state is touched.
             int timeout = 5000;
-            // The not-responding detail is recorded and logged twice, once here and once inside
-            // IsDeviceResponding.
-            if (!IsDeviceResponding(flasherUpdateSet.Programmer, timeout))
+            // The programmer is asked directly, so the not-responding detail is recorded and logged
+            // once, below.
+            if (!programmingDevice.IsDeviceResponding(timeout))
             {
                 SeggerOperationContext.RecordFailureDetail($"Flasher programmer at {programmingDevice.GetConnectionData()} is not responding.");
                 // With an owning operation context, the failure goes to that context, so the log

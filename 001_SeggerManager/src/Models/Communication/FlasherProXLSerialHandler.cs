@@ -87,7 +87,8 @@ public class FlasherProXLSerialHandler : IFlasherProXLCommunicationHandler, IDis
         // A second Connect while open throws instead of leaking the existing port.
         if (Connected) throw new InvalidOperationException("Serial interface is already open.");
 
-        // A port left closed by Kill is replaced here without being disposed first.
+        // A port left closed by Kill is disposed before it is replaced.
+        _uart?.Dispose();
         _uart = GetNewUartAndConnect(COMPort, Baudrate);
 
         OnConnected?.Invoke(this, new FlasherProXLConnectionEventArgs(COMPort, -1));
@@ -103,8 +104,8 @@ public class FlasherProXLSerialHandler : IFlasherProXLCommunicationHandler, IDis
         _uart.Dispose();
         OnDisconnected?.Invoke(this, new FlasherProXLConnectionEventArgs(COMPort, -1));
 
-        // The Baudrate property is not updated, so GetConnectionData and later Connect still use
-        // the constructor rate.
+        // The Baudrate property follows, so GetConnectionData and a later Connect use the new rate.
+        Baudrate = baudRate;
         _uart = GetNewUartAndConnect(COMPort, baudRate);
         OnConnected?.Invoke(this, new FlasherProXLConnectionEventArgs(COMPort, -1));
     }

@@ -41,6 +41,7 @@ public class SeggerSerialHandler : ISeggerCommunicationHandler
             throw new InvalidOperationException("Serial interface is already open.");
         }
 
+        _uart?.Dispose();
         _uart = GetNewUartAndConnect(COMPort, Baudrate);
         // The event gets -1 as the port because a COM port has no port number.
         OnConnected?.Invoke(this, new SeggerConnectionEventArgs(COMPort,connPort:-1));
@@ -48,7 +49,7 @@ public class SeggerSerialHandler : ISeggerCommunicationHandler
 
     /// <summary>
     /// Changing baud means closing and reopening the port, so listeners see a disconnect and then a
-    /// connect. Baudrate keeps the value from the constructor.
+    /// connect. Baudrate takes the new value, so a later Connect reopens at it.
     /// </summary>
     public void SetNewBaudrate(int baudRate)
     {
@@ -61,6 +62,7 @@ public class SeggerSerialHandler : ISeggerCommunicationHandler
         _uart.Dispose();
         OnDisconnected?.Invoke(this, new SeggerConnectionEventArgs(COMPort, connPort: -1));
 
+        Baudrate = baudRate;
         _uart = GetNewUartAndConnect(COMPort, baudRate);
         OnConnected?.Invoke(this, new SeggerConnectionEventArgs(COMPort, connPort: -1));
     }
@@ -82,8 +84,8 @@ public class SeggerSerialHandler : ISeggerCommunicationHandler
     }
 
     /// <summary>
-    /// Closes without disposing, so Connect can open a new instance later. Errors are logged and
-    /// swallowed.
+    /// Closes without disposing; Connect disposes it before opening a new instance. Errors are
+    /// logged and swallowed.
     /// </summary>
     public void Kill()
     {
