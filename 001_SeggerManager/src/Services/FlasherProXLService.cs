@@ -192,16 +192,10 @@ namespace SeggerManager.Services
             }
 
             // This single-probe path checks responsiveness here, and ApplyFlasherProXLProbeModel
-            // checks it again before updating. The probe is asked directly, so the failure is
-            // recorded and logged once, below.
-            if (!probe.IsDeviceResponding(5000))
+            // checks it again before updating. IsDeviceResponding records the failure on the
+            // context and logs it, only at Debug inside an owned operation, whose owner reports it.
+            if (!IsDeviceResponding(probe, 5000))
             {
-                SeggerOperationContext.RecordFailureDetail($"FlasherProXL probe at {probe.GetConnectionData()} is not responding.");
-                // Inside an owned operation, the failure is recorded on the context and logged
-                // only at Debug. The owner reports it, which avoids double error logging.
-                Log.Write(
-                    SeggerOperationContext.HasOwner ? LogEventLevel.Debug : LogEventLevel.Error,
-                    "Probe with @ {ConnData} is not responding.", probe.GetConnectionData());
                 return false;
             }
 

@@ -337,14 +337,10 @@ namespace SeggerManager.Services
             // The programmer is polled for up to 5000 ms. A device that does not answer returns
             // false before any state is touched.
             int timeout = 5000;
-            // The programmer is asked directly, so the not-responding detail is recorded and logged
-            // once, below.
-            if (!programmingDevice.IsDeviceResponding(timeout))
+            // IsDeviceResponding records the not-responding detail on the context and logs it, at
+            // Debug inside an owned operation and as a Warning otherwise.
+            if (!IsDeviceResponding(programmingDevice, timeout))
             {
-                SeggerOperationContext.RecordFailureDetail($"Flasher programmer at {programmingDevice.GetConnectionData()} is not responding.");
-                // With an owning operation context, the failure goes to that context, so the log
-                // drops to Debug. Without one, it is logged as a Warning.
-                Log.Write(SeggerOperationContext.HasOwner ? LogEventLevel.Debug : LogEventLevel.Warning, "Programmer with @ {ConnData} is not responding.", programmingDevice.GetConnectionData());
                 return false;
             }
 
