@@ -136,7 +136,7 @@ namespace SeggerManager.Devices
         /// <remarks>SPCIF ERASE_* commands are intentionally unused.</remarks>
         public void ProgramOnly() => RunSynchronous(() => this.ProgramOnlyAsync());
 
-        /// <summary>Verifies the current target against the loaded firmware; controlled target mutation is introduced separately.</summary>
+        /// <summary>Verifies the current target against the loaded firmware.</summary>
         /// <remarks>Asserts nSRST internally and restores operational output. Limited SPCIF ERASE_* requests are not exposed.</remarks>
         public void Verify() => RunSynchronous(() => this.VerifyAsync());
 
@@ -574,7 +574,7 @@ namespace SeggerManager.Devices
             var targetConfiguration=this._descriptor.TargetConfiguration.Replace('\\','/');
             // Only the two TRAVEO II 6M target scripts are accepted. Any other configuration is
             // refused before OpenOCD starts.
-            if(targetConfiguration!="target/traveo2_6m.cfg" && targetConfiguration!="target/traveo2_6m_b1.cfg") throw new NotSupportedException("M2 supports only the selected TRAVEO II 6M A/B1 target scripts. Other revisions remain TODO.");
+            if(targetConfiguration!="target/traveo2_6m.cfg" && targetConfiguration!="target/traveo2_6m_b1.cfg") throw new NotSupportedException("Only the selected TRAVEO II 6M A/B1 target scripts are supported.");
             var scripts=Path.GetFullPath(this._settings.ScriptsPath);
             _=RequireFile(Path.Combine(scripts,"interface/jlink.cfg"));
             _=RequireFile(Path.Combine(scripts,targetConfiguration));

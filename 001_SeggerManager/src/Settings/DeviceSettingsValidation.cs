@@ -8,7 +8,7 @@ namespace SeggerManager.Settings;
 /// </summary>
 internal static class DeviceSettingsValidation
 {
-    /// <summary>Reject pre-semantic node names before any service or tool I/O.</summary>
+    /// <summary>Reject legacy node names before any service or tool I/O.</summary>
     internal static void RejectLegacyNode(string legacyName, string nodeName)
     {
         var settings = SettingsManager.Instance;
