@@ -1018,10 +1018,10 @@ namespace SeggerManager.Devices
                 throw new InvalidOperationException($"Written file with path '{devDestPath}' has {writtenFileSize} bytes but {totalWrittenBytes} were sent.");
             }
 
-            var computedFileCRC = GetFileCRC(devDestPath);
-            if (!computedFileCRC.Equals(computedCRC))
+            var deviceFileCRC = GetFileCRC(devDestPath);
+            if (!deviceFileCRC.Equals(computedCRC))
             {
-                throw new InvalidOperationException($"Calculated CRC is 0x{computedCRC:X2}, but device returned 0x{computedFileCRC:X2}.");
+                throw new InvalidOperationException($"Calculated CRC is 0x{computedCRC:X2}, but device returned 0x{deviceFileCRC:X2}.");
             }
         }
 
@@ -1309,13 +1309,13 @@ namespace SeggerManager.Devices
 
             // The reply must be exactly two fields: the byte count in hex and the data in hex.
             // Both must match the requested length before the block is copied in.
-            var data_ = SendReceiveCommand(_fileReadCommand, args).ResponseData;
-            if (data_.Count != 2)
+            var responseData = SendReceiveCommand(_fileReadCommand, args).ResponseData;
+            if (responseData.Count != 2)
             {
-                throw new InvalidOperationException($"More or less than parameters received. Expected: {2}, Received: {data_.Count}.");
+                throw new InvalidOperationException($"More or less than parameters received. Expected: {2}, Received: {responseData.Count}.");
             }
 
-            var byteSizeHex = data_[0];
+            var byteSizeHex = responseData[0];
             if (string.IsNullOrWhiteSpace(byteSizeHex))
             {
                 throw new InvalidOperationException("Byte array length is empty.");
@@ -1327,7 +1327,7 @@ namespace SeggerManager.Devices
                 throw new InvalidOperationException($"More or less bytes read than expected. Expected: {bytesToRead}. Received: {receivedByteSize}.");
             }
 
-            var byteArrayHex = data_[1];
+            var byteArrayHex = responseData[1];
             if (string.IsNullOrWhiteSpace(byteArrayHex))
             {
                 throw new InvalidOperationException("Byte array data is empty.");
@@ -1812,10 +1812,10 @@ namespace SeggerManager.Devices
                 }
 
                 var errorCode = errorMatch.Groups[0].Value.Parse<SeggerErrorCode>();
-                Exception retryOrException = errorCode == SeggerErrorCode.Busy ?
+                Exception nackException = errorCode == SeggerErrorCode.Busy ?
                                                    new DeviceNotReadyException("Segger is busy.") :
                                                    new UndefinedCommandException($"Response NACK received. Error code: '{(byte)errorCode:X4}'.");
-                throw retryOrException;
+                throw nackException;
             }
 
             // The comparison is exact and case sensitive on the prefix-stripped line, so trailing

@@ -45,15 +45,15 @@ namespace SeggerManager.Helpers
             string safe = Redact(line);
             // Reserves room for the marker plus its newline, so the result including the marker
             // stays at or under MaximumCharacters.
-            int mustRetain = MaximumCharacters - TruncationMarker.Length - Environment.NewLine.Length;
-            if (safe.Length > mustRetain)
+            int available = MaximumCharacters - TruncationMarker.Length - Environment.NewLine.Length;
+            if (safe.Length > available)
             {
                 // A pathological complete line must not force a complete string copy.
                 // Retain the most recent command/protocol context within the fixed budget, ended
                 // by its own line break so the next line is not joined onto it.
                 output.Clear();
                 output.AppendLine(TruncationMarker);
-                output.Append(safe.AsSpan(safe.Length - mustRetain + Environment.NewLine.Length)).AppendLine();
+                output.Append(safe.AsSpan(safe.Length - available + Environment.NewLine.Length)).AppendLine();
                 return;
             }
 
@@ -62,7 +62,7 @@ namespace SeggerManager.Helpers
             output.AppendLine(safe);
             if (output.Length > MaximumCharacters)
             {
-                output.Remove(0, output.Length - mustRetain);
+                output.Remove(0, output.Length - available);
                 output.Insert(0, TruncationMarker + Environment.NewLine);
             }
         }

@@ -244,12 +244,12 @@ namespace SeggerManager.Helpers
             try
             {
                 DriverInfo driver = FindCompatibleDriver(set, ref device);
-                Check(DiInstallDevice(IntPtr.Zero, set, ref device, ref driver, 0, out bool firstReboot), "DiInstallDevice failed for selected instance");
+                Check(DiInstallDevice(IntPtr.Zero, set, ref device, ref driver, 0, out bool reboot), "DiInstallDevice failed for selected instance");
                 var parameters = new InstallParameters { Size = Marshal.SizeOf<InstallParameters>() };
                 Check(SetupDiGetDeviceInstallParamsW(set, ref device, ref parameters), "Read post-install flags");
                 // A reboot is needed if DiInstallDevice reports it or if the post-install flags
                 // mask 0x180 has any bit set.
-                return firstReboot || (parameters.Flags & 0x180) != 0;
+                return reboot || (parameters.Flags & 0x180) != 0;
             }
             finally { SetupDiDestroyDriverInfoList(set, ref device, CompatibleDriver); }
         }

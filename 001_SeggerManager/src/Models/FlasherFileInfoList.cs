@@ -78,10 +78,10 @@ public class FlasherFileInfoList
 
         var index = 0;
         // Files first, then directories, each ordered by path with the default string comparer.
-        foreach (var fileKeyPair in _fileDictionary.Values.OrderByDescending(s => s.IsFile).ThenBy(s => s.Path))
+        foreach (var element in _fileDictionary.Values.OrderByDescending(s => s.IsFile).ThenBy(s => s.Path))
         {
             // Numbering starts at 1, e.g. "1 a.bin", "2 Dir (DIR)".
-            stringBuilder.AppendLine($"{++index} {fileKeyPair.Path}{(fileKeyPair.IsFile ? string.Empty : " (DIR)")}");
+            stringBuilder.AppendLine($"{++index} {element.Path}{(element.IsFile ? string.Empty : " (DIR)")}");
         }
 
         return stringBuilder.ToString();

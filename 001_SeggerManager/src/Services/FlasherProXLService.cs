@@ -321,9 +321,9 @@ namespace SeggerManager.Services
             if (_devUpdateData is null || _devUpdateData.Count == 0)
             { return; }
 
-            foreach (var dData in _devUpdateData)
+            foreach (var data in _devUpdateData)
             {
-                dData.ResetData();
+                data.ResetData();
             }
         }
 
@@ -346,9 +346,9 @@ namespace SeggerManager.Services
 
         public void SetVerificationSkipFlags(bool state)
         {
-            foreach (var dData in _devUpdateData)
+            foreach (var data in _devUpdateData)
             {
-                dData.SetVerificationSkipState(state);
+                data.SetVerificationSkipState(state);
             }
         }
 

@@ -322,12 +322,12 @@ namespace SeggerManager.Services
                 logger.Write(level, "J-Link service probe {ProbeSerial} initialized; connected {IsConnected} reports USB probe preparation only; target accessibility unchecked; elapsed {ElapsedMilliseconds} ms", descriptor.SerialNumber, device.IsConnected, Stopwatch.GetElapsedTime(started).TotalMilliseconds);
                 return device;
             }
-            catch (Exception realException)
+            catch (Exception exception)
             {
                 Serilog.Events.LogEventLevel severity = context.IsOwner ? Serilog.Events.LogEventLevel.Error : Serilog.Events.LogEventLevel.Debug;
-                SeggerOperationContext.WithProbeFailure(logger, realException).Write(
+                SeggerOperationContext.WithProbeFailure(logger, exception).Write(
                     severity,
-                    realException, "J-Link service initialization failed for probe {ProbeSerial}: {FailureReason}; elapsed {ElapsedMilliseconds} ms; correct configuration or inspect driver/probe diagnostics, reconnect and explicitly reload the model before retrying", descriptor?.SerialNumber, SeggerOperationContext.DescribeFailure(realException), Stopwatch.GetElapsedTime(started).TotalMilliseconds);
+                    exception, "J-Link service initialization failed for probe {ProbeSerial}: {FailureReason}; elapsed {ElapsedMilliseconds} ms; correct configuration or inspect driver/probe diagnostics, reconnect and explicitly reload the model before retrying", descriptor?.SerialNumber, SeggerOperationContext.DescribeFailure(exception), Stopwatch.GetElapsedTime(started).TotalMilliseconds);
                 // A failure during creation, or a null descriptor, leaves no device and is
                 // rethrown. A failure after creation returns the device marked disconnected, so it
                 // stays in the collection.

@@ -86,11 +86,11 @@ internal static class ProbeTestMethodUtilities
 
         // A single service may still map several probes to the nest; that case is rejected too, so
         // exactly one probe is addressed.
-        var serviceNests = ((IDEA.Hardware.Services.DeviceServiceBase)services[0]).GetDeviceList().Count(device => device.NestIndexes?.Contains(nest) == true);
-        if (serviceNests != 1)
+        var probeCount = ((IDEA.Hardware.Services.DeviceServiceBase)services[0]).GetDeviceList().Count(device => device.NestIndexes?.Contains(nest) == true);
+        if (probeCount != 1)
         {
             throw new InvalidOperationException(
-                $"Expected one Segger probe for nest {nest}; found {serviceNests}.");
+                $"Expected one Segger probe for nest {nest}; found {probeCount}.");
         }
 
         Log.Debug("Selected {ServiceType} for nest {Nest}; exactly one backend and probe assigned", services[0].GetType().Name, nest);

@@ -22,7 +22,7 @@ namespace SeggerManager.Services.Models;
 		
 		
 		//--Methods
-		protected static bool TryGetFlashFilepath(ITEModelDataProvider modelDataProvider, string modelName, string cfgFilepath, out string pexFilepath)
+		protected static bool TryGetPexFilepath(ITEModelDataProvider modelDataProvider, string modelName, string cfgFilepath, out string pexFilepath)
 		{
 			// An unset PEX parameter means the model has no extra file. A set path that does not
 			// exist throws instead of being treated as absent.
@@ -93,7 +93,7 @@ namespace SeggerManager.Services.Models;
 			
 			// Get extra file path
 			string? pexFilepath = null;                                             // NOTE: Can/Might be null if not needed
-			if (TryGetFlashFilepath(ModelDataProvider, ModelName, cfgFilepath, out string? pex)) { pexFilepath = pex; }
+			if (TryGetPexFilepath(ModelDataProvider, ModelName, cfgFilepath, out string? pex)) { pexFilepath = pex; }
 			
 			return new FlashModelFileData(cfgFilepath, dataFlashFilepath, pexFilepath);
 		}
