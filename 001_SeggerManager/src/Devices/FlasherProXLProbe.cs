@@ -33,7 +33,7 @@ namespace SeggerManager.Devices
 
         //Memory organization
         private const int _maxWriteBlockSize = 512;
-        private const int _writeBlockSize = 512;
+        private const int _writeBlockSize = _maxWriteBlockSize;
         private const int _readBlockSize = 2048;
         private const int _maxPatchesCountPerEPV = 4;
         private const int _maxDataPatchSize = 32;
@@ -997,7 +997,7 @@ namespace SeggerManager.Devices
             FlasherProXLCommandArgs args = new();
             args.AddHex(offset, ',');
             args.AddHex(data.Length, ',');
-            args.AddHex(data, ':');
+            args.AddHex(data, _dataArraySeparator);
 
             _ = SendReceiveCommand(_fileWriteCommand, args, waitingTimeMs: _defaultWaitingTimeMs);
         }

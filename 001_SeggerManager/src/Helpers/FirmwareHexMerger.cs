@@ -6,7 +6,7 @@ namespace SeggerManager.Helpers;
 internal static class FirmwareHexMerger
 {
     // Main flash and work flash, the only ranges the merged image may hold.
-    private const ulong MainStart = 0x10000000, MainEnd = 0x10630000, WorkStart = 0x14000000, WorkEnd = 0x14020000;
+    internal const ulong MainStart = 0x10000000, MainEnd = 0x10630000, WorkStart = 0x14000000, WorkEnd = 0x14020000;
 
     /// <summary>
     /// The bytes one flash range must hold, with a mark for each address that has data.

@@ -8,8 +8,8 @@ internal static class JLinkFirmware
     // The main range may end immediately before EFuse; work flash must end
     // before SFlash. Reject the invalid combined main+work range.
     private static bool IsFlashRange(ulong start, ulong end)
-        => (start >= 0x10000000 && end <= 0x10630000) ||
-           (start >= 0x14000000 && end <= 0x14020000);
+        => (start >= FirmwareHexMerger.MainStart && end <= FirmwareHexMerger.MainEnd) ||
+           (start >= FirmwareHexMerger.WorkStart && end <= FirmwareHexMerger.WorkEnd);
 
     private static void ValidateRecord(byte[] record, int address, int length)
     {

@@ -1,5 +1,6 @@
 using SeggerManager.Enums;
 using SeggerManager.Models;
+using SeggerManager.Models.Communication;
 using SeggerManager.Settings;
 using IDEA.CommonModels;
 using IDEA.CommonModels.Connection;
@@ -115,10 +116,10 @@ namespace SeggerManager.Services
                     case TcpConnectionDescriptor telnetConn:
                         // Only the IP address is passed to the probe, so any declared port other
                         // than 23 is ignored. Telnet port 23 is always used.
-                        if (telnetConn.Port != 23)
+                        if (telnetConn.Port != FlasherProXLTelnetHandler.TelnetPort)
                         {
                             Log.Warning("Device with name '{Name}' has a different port declared than telnet port. Telnet port ({Port}) will be used instead.",
-                                devDesc.Name, 23);
+                                devDesc.Name, FlasherProXLTelnetHandler.TelnetPort);
                         }
                         device.SetConnectionProperties(telnetConn.IPAddress);
                         break;

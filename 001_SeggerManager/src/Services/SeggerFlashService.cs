@@ -7,6 +7,7 @@ using IDEA.TestExecutive.CoreBO.Services;
 using SeggerManager.Enums;
 using SeggerManager.Helpers;
 using SeggerManager.Models;
+using SeggerManager.Models.Communication;
 using SeggerManager.Settings;
 using System.Collections.Generic;
 using System.Linq;
@@ -251,9 +252,9 @@ namespace SeggerManager.Services
                     case TcpConnectionDescriptor tcpDesc:
                         // Only the address is used for TCP. The declared port is ignored and port
                         // 23 is always used, so a different port only produces a warning.
-                        if (tcpDesc.Port != 23)
+                        if (tcpDesc.Port != SeggerTelnetHandler.TelnetPort)
                         {
-                            Log.Warning("Device with name '{Name}' has a different port declared than telnet port. Telnet port ({Port}) will be used instead.", devDesc.Name, 23);
+                            Log.Warning("Device with name '{Name}' has a different port declared than telnet port. Telnet port ({Port}) will be used instead.", devDesc.Name, SeggerTelnetHandler.TelnetPort);
                         }
                         seggerDevice.SetConnectionProperties(tcpDesc.IPAddress);
                         break;

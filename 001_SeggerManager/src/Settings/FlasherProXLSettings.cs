@@ -23,11 +23,6 @@ namespace SeggerManager.Settings
         }
 
         private string _filenameRegex;
-        /// <summary>
-        /// Kept equal to the JsonDefaultValue text below; the two are written separately, so
-        /// changing one without the other gives different defaults for constructed and deserialized
-        /// instances.
-        /// </summary>
         private const string _fileNameRegexDefaultValue = @"(\w){1,7}$";
 
         /// <summary>
@@ -35,7 +30,7 @@ namespace SeggerManager.Settings
         /// of a name, so "fw_board7" matches at "board7" and any name ending in a word character
         /// passes.
         /// </summary>
-        [JsonDefaultValue(@"(\w){1,7}$", false)]
+        [JsonDefaultValue(_fileNameRegexDefaultValue, false)]
         public string? FilenameRegex
         {
             get => _filenameRegex;
@@ -45,7 +40,7 @@ namespace SeggerManager.Settings
                 private bool _skipVerificationPerRun;
                 private const bool _skipVerificationPerRunDefaultValue = false;
 
-                [JsonDefaultValue(false, false)]
+                [JsonDefaultValue(_skipVerificationPerRunDefaultValue, false)]
                 public bool SkipVerificationPerRun
                 {
                     get => _skipVerificationPerRun;
@@ -55,7 +50,7 @@ namespace SeggerManager.Settings
                 private string? _flashFilesFolderName;
                 private const string _flashFilesFolderNameDefaultValue = @"IDEA";
 
-                [JsonDefaultValue(@"IDEA", false)]
+                [JsonDefaultValue(_flashFilesFolderNameDefaultValue, false)]
                 public string? FlasherFolderName
                 {
                     get => _flashFilesFolderName;
@@ -65,7 +60,7 @@ namespace SeggerManager.Settings
                 private string _jFlashExePath;
                 private const string _jFlashExePathDefaultValue = @"C:\Program Files\SEGGER\Flasher\JFlash.exe";
 
-                [JsonDefaultValue(@"C:\Program Files\SEGGER\Flasher\JFlash.exe", false)]
+                [JsonDefaultValue(_jFlashExePathDefaultValue, false)]
                 public string JFlashExePath
                 {
                     get => _jFlashExePath;
@@ -88,7 +83,7 @@ namespace SeggerManager.Settings
                 /// Seconds, while the reconnection timeout below is in milliseconds; mixing the
                 /// units up scales a wait by a factor of 1000.
                 /// </summary>
-                [JsonDefaultValue(20, false)]
+                [JsonDefaultValue(_initialConnectionTimeoutValue, false)]
                 public int InitialConnectionTimeoutInSec
                 {
                     get => _initialConnectionTimeoutInSec;
@@ -98,7 +93,7 @@ namespace SeggerManager.Settings
                 private int _reconnectionTimeoutMs;
                 private const int _reconnectionTimeoutMsValue = 2000;
 
-                [JsonDefaultValue(2000, false)]
+                [JsonDefaultValue(_reconnectionTimeoutMsValue, false)]
                 public int ReconnectionTimeoutMs
                 {
                     get => _reconnectionTimeoutMs;

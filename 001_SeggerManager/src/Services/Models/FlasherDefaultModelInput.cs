@@ -26,7 +26,7 @@ namespace SeggerManager.Services.Models;
 		{
 			// An unset PEX parameter means the model has no extra file. A set path that does not
 			// exist throws instead of being treated as absent.
-			string pex = modelDataProvider.ReadModelParameters("FlasherProXL PEX Config");
+			string pex = modelDataProvider.ReadModelParameters(FlasherProXLConstants.PexConfigColumnName);
 			if (string.IsNullOrWhiteSpace(pex))
 			{
 				pexFilepath = null;
@@ -44,7 +44,7 @@ namespace SeggerManager.Services.Models;
 		
 		protected static string GetDataFlashFilepath(ITEModelDataProvider modelDataProvider, string modelName, string cfgFilepath)
 		{
-			string dataFlash = modelDataProvider.ReadModelParameters("FlasherProXL Data Flash");
+			string dataFlash = modelDataProvider.ReadModelParameters(FlasherProXLConstants.DataFlashColumnName);
 			// File.Exists returns false for null or empty paths, so an unset parameter also throws
 			// here.
 			if (!File.Exists(dataFlash))
@@ -57,7 +57,7 @@ namespace SeggerManager.Services.Models;
 		
 		protected static string GetConfigurationFilepath(ITEModelDataProvider modelDataProvider, string modelName)
 		{
-			string config = modelDataProvider.ReadModelParameters("FlasherProXL Config");
+			string config = modelDataProvider.ReadModelParameters(FlasherProXLConstants.ConfigColumnName);
 			// File.Exists returns false for null or empty paths, so an unset parameter also throws
 			// here.
 			if (!File.Exists(config))
@@ -101,15 +101,15 @@ namespace SeggerManager.Services.Models;
 		protected override void GetFlasherPaths(out string flashConfigFile, out string flashDataFile, out string? flasherPexFile, out string? flasherPexDir)
 		{
 			// Get configuration file path
-			flashConfigFile = GetAbsolutePath(Path.ChangeExtension(FileName, ".CFG"));
+			flashConfigFile = GetAbsolutePath(Path.ChangeExtension(FileName, FlasherProXLConstants.ConfigFileExtension));
 			if (string.IsNullOrEmpty(flashConfigFile)) { throw new InvalidOperationException("Flasher config file for model '" + ModelName + "' cannot be null or whitespace."); }
 			
 			// Get data flash file path
-			flashDataFile = GetAbsolutePath(Path.ChangeExtension(FileName, ".DAT"));
+			flashDataFile = GetAbsolutePath(Path.ChangeExtension(FileName, FlasherProXLConstants.DataFileExtension));
 			if (string.IsNullOrEmpty(flashDataFile)) { throw new InvalidOperationException("Flasher data file for model '" + ModelName + "' cannot be null or whitespace."); }
 			
 			// Get extra file path
-			flasherPexFile = HasPexFile ? GetAbsolutePath(Path.ChangeExtension(Path.GetFileNameWithoutExtension(SourcePexFile), ".PEX"), FileName) : null;
+			flasherPexFile = HasPexFile ? GetAbsolutePath(Path.ChangeExtension(Path.GetFileNameWithoutExtension(SourcePexFile), FlasherProXLConstants.PexFileExtension), FileName) : null;
 			flasherPexDir = (HasPexFile ? GetAbsolutePath(FileName) : null);
 		}
 	}

@@ -92,12 +92,12 @@ namespace SeggerManager.Services.Models;
 			string cfgExt = Path.GetExtension(Path.GetFileName(cfg));
 			string datExt = Path.GetExtension(Path.GetFileName(dat));
 			
-			if (!cfgExt.Equals(".CFG", StringComparison.OrdinalIgnoreCase)) { throw new InvalidOperationException($"Invalid configuration file extension. Expected: '{".CFG"}'; Actual: '{cfgExt}'."); }
-			if (!datExt.Equals(".DAT", StringComparison.OrdinalIgnoreCase)) { throw new InvalidOperationException($"Invalid data file extension. Expected: '{".DAT"}'; Actual: '{datExt}'."); }
+			if (!cfgExt.Equals(FlasherProXLConstants.ConfigFileExtension, StringComparison.OrdinalIgnoreCase)) { throw new InvalidOperationException($"Invalid configuration file extension. Expected: '{FlasherProXLConstants.ConfigFileExtension}'; Actual: '{cfgExt}'."); }
+			if (!datExt.Equals(FlasherProXLConstants.DataFileExtension, StringComparison.OrdinalIgnoreCase)) { throw new InvalidOperationException($"Invalid data file extension. Expected: '{FlasherProXLConstants.DataFileExtension}'; Actual: '{datExt}'."); }
 			
 			if (string.IsNullOrEmpty(pex)) { return; }              // NOTE: If extra file is null or empty --> exit method and don't preform more checks
 			string pexExt = Path.GetExtension(pex);
-			if (!pexExt.Equals(".PEX", StringComparison.OrdinalIgnoreCase)) { throw new InvalidOperationException($"Invalid extra config file extension. Expected: '{".PEX"}'; Actual: '{pexExt}'."); }
+			if (!pexExt.Equals(FlasherProXLConstants.PexFileExtension, StringComparison.OrdinalIgnoreCase)) { throw new InvalidOperationException($"Invalid extra config file extension. Expected: '{FlasherProXLConstants.PexFileExtension}'; Actual: '{pexExt}'."); }
 		}
 		
 		/// <summary>

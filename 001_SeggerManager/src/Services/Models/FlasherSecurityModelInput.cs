@@ -47,15 +47,15 @@ namespace SeggerManager.Services.Models;
 		protected override void GetFlasherPaths(out string flashConfigFile, out string flashDataFile, out string? flasherPexFile, out string? flasherPexDir)
 		{
 			// Get configuration file path
-			flashConfigFile = GetAbsolutePath(Path.ChangeExtension(FileName, ".CFG"));
+			flashConfigFile = GetAbsolutePath(Path.ChangeExtension(FileName, FlasherProXLConstants.ConfigFileExtension));
 			if (string.IsNullOrEmpty(flashConfigFile)) { throw new InvalidOperationException("Flasher config file for model '" + ModelName + "' cannot be null or whitespace."); }
 			
 			// Get data flash file path
-			flashDataFile = GetAbsolutePath(Path.ChangeExtension(FileName, ".DAT"));
+			flashDataFile = GetAbsolutePath(Path.ChangeExtension(FileName, FlasherProXLConstants.DataFileExtension));
 			if (string.IsNullOrEmpty(flashDataFile)) { throw new InvalidOperationException("Flasher data file for model '" + ModelName + "' cannot be null or whitespace."); }
 			
 			// Get extra file path
-			flasherPexFile = HasPexFile ? GetAbsolutePath(Path.ChangeExtension(Path.GetFileNameWithoutExtension(SourcePexFile), ".PEX"), FileName) : null;
+			flasherPexFile = HasPexFile ? GetAbsolutePath(Path.ChangeExtension(Path.GetFileNameWithoutExtension(SourcePexFile), FlasherProXLConstants.PexFileExtension), FileName) : null;
 			flasherPexDir = (HasPexFile ? GetAbsolutePath(FileName) : null);
 		}
 	}
