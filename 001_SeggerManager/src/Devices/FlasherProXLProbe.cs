@@ -1161,7 +1161,7 @@ namespace SeggerManager.Devices
             // hex. Both the stated count and the decoded length must equal the requested size.
             if (filteredResponse.Count != 2)
             {
-                throw new InvalidOperationException($"More or less than parameters received. Expected: {2}, Received: {filteredResponse.Count}.");
+                throw new InvalidOperationException($"More or less than parameters received. Expected: 2, Received: {filteredResponse.Count}.");
             }
 
             string byteCountStr = filteredResponse[0];

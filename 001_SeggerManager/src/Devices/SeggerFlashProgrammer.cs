@@ -966,10 +966,7 @@ namespace SeggerManager.Devices
                     throw new InvalidOperationException($"Could not download file with path '{fromPath}'. Failed opening file.");
                 }
 
-                int totalWrittenBytes;
-                uint computedCRC;
-
-                totalWrittenBytes = WriteFileByChunks(fromPath, out computedCRC);
+                var totalWrittenBytes = WriteFileByChunks(fromPath, out var computedCRC);
 
                 if (!TryCloseFile())
                 {
@@ -1312,7 +1309,7 @@ namespace SeggerManager.Devices
             var responseData = SendReceiveCommand(_fileReadCommand, args).ResponseData;
             if (responseData.Count != 2)
             {
-                throw new InvalidOperationException($"More or less than parameters received. Expected: {2}, Received: {responseData.Count}.");
+                throw new InvalidOperationException($"More or less than parameters received. Expected: 2, Received: {responseData.Count}.");
             }
 
             var byteSizeHex = responseData[0];

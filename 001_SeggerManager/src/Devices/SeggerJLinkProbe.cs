@@ -547,8 +547,7 @@ namespace SeggerManager.Devices
             try
             {
                 Log.Debug("Inspecting USB driver for probe {ProbeSerial}; replacement permitted {AllowReplacement}", this._descriptor.SerialNumber, allowReplacement);
-                var result=await this.PrepareUsbDriverAsync(allowReplacement,cancellationToken).ConfigureAwait(false);
-                this.LastDriverSetup=result;
+                this.LastDriverSetup=await this.PrepareUsbDriverAsync(allowReplacement,cancellationToken).ConfigureAwait(false);
                 Log.Debug("USB preparation complete for probe {ProbeSerial}: {DriverDiagnostics}", this._descriptor.SerialNumber, this.LastDriverSetup);
             }
             catch(Exception ex)

@@ -93,7 +93,6 @@ public class SeggerFlasherResponse
 
         // Trimmed first, so leading whitespace does not defeat the prefix match.
         lineRead = lineRead.Trim();
-        const char groupSeparator = _groupSeparator;
 
         var prefixResponse = GetPrefixToMatch(expectedResponseType);
 
@@ -110,7 +109,7 @@ public class SeggerFlasherResponse
 
         // Example: "OK:1:2" splits into "OK", "1", "2" and returns "1", "2". "OK:" returns a
         // single empty string.
-        if (lineRead[prefixResponse.Length].Equals(groupSeparator))
+        if (lineRead[prefixResponse.Length].Equals(_groupSeparator))
         {
             var groupedResponseData = lineRead.Split(_groupSeparator);
 
@@ -135,7 +134,7 @@ public class SeggerFlasherResponse
         if (!isNonGroupedDataAllowed)
         {
             throw new InvalidOperationException(
-                $"Data is required to be grouped using {groupSeparator} in last line read but {lineRead} was returned.");
+                $"Data is required to be grouped using {_groupSeparator} in last line read but {lineRead} was returned.");
         }
 
         return new List<string> { unGroupedResponseData };

@@ -181,12 +181,10 @@ namespace SeggerManager.Services
 
         private bool UpdateModel(ITEModelDataProvider modelDataProvider, int nestIndex, bool isSecurityModel, FlashModelFileData securityFileData)
         {
-            // A null data set throws here, so the null-conditional on the next statement never
-            // matters.
             FlasherUpdateDataSet updateSet = GetUpdatableDataSet(nestIndex)
                 ?? throw new InvalidOperationException($"Could not get probe data for nest {nestIndex + 1}.");
 
-            FlasherProXLProbe probe = updateSet?.Probe;
+            FlasherProXLProbe probe = updateSet.Probe;
             if (probe == null)
             {
                 throw new InvalidOperationException($"Probe for nest {nestIndex + 1} is null.");
@@ -697,7 +695,6 @@ namespace SeggerManager.Services
             if (string.IsNullOrWhiteSpace(flasherFilepath))
             { throw new ArgumentException($"'{nameof(flasherFilepath)}' cannot be null or whitespace.", nameof(flasherFilepath)); }
 
-            uint _;
             // A missing target file is uploaded directly. An existing one is compared first and
             // replaced only when it differs.
             if (!flasherFiles.ContainsFileOrDirectory(flasherFilepath))

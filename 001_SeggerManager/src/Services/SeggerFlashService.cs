@@ -311,12 +311,12 @@ namespace SeggerManager.Services
             return GetUpdatableDataSet(nestIndex).StateData.ResultDetails;
         }
 
-        public bool LoadSecurityModel(ITEModelDataProvider modelDataProvider, System.Int32 nestIndex, FlashModelFileData securityFileData)
+        public bool LoadSecurityModel(ITEModelDataProvider modelDataProvider, int nestIndex, FlashModelFileData securityFileData)
         {
             return UpdateModel(modelDataProvider, nestIndex, true, securityFileData);
         }
 
-        public bool LoadDefaultModel(ITEModelDataProvider modelDataProvider, System.Int32 nestIndex)
+        public bool LoadDefaultModel(ITEModelDataProvider modelDataProvider, int nestIndex)
         {
             return UpdateModel(modelDataProvider, nestIndex, false, null);
         }
@@ -329,7 +329,7 @@ namespace SeggerManager.Services
                 throw new System.InvalidOperationException($"Could not get programmer data for nest {nestIndex + 1}.");
             }
 
-            var programmingDevice = flasherUpdateSet?.Programmer;
+            var programmingDevice = flasherUpdateSet.Programmer;
             if (programmingDevice is null)
             {
                 throw new System.InvalidOperationException($"Programmer for nest {nestIndex + 1} is null.");
@@ -382,7 +382,7 @@ namespace SeggerManager.Services
             {
                 // Only the inner exception message is added to the log text. The outer exception
                 // is passed whole as the logged exception.
-                Log.Error(ex, "Error updating Segger programmers: {Message}", (ex.InnerException == null ? string.Empty : ": " + ex.InnerException.Message)??"");
+                Log.Error(ex, "Error updating Segger programmers: {Message}", (ex.InnerException == null ? string.Empty : ": " + ex.InnerException.Message));
                 return false;
             }
         }

@@ -142,21 +142,14 @@ namespace SeggerManager.Services.Models;
 		/// </summary>
 		public void Initialize()
 		{
-			FlasherProXLSettings settings = Settings;
-			
-			string fileName = FileName;
-			string selectedFilename;
-			
-			string? flasherPexFile;
-			string? flasherPexDir;
-			
+			string fileName;
 			
 			// Set filename
-			Log.Debug<string>("FlasherProXL filename extraction regex: {Regex}", settings.FilenameRegex);
+			Log.Debug("FlasherProXL filename extraction regex: {Regex}", Settings.FilenameRegex);
 			// Derived implementations may read ModelName and Settings, which are both set by the
 			// constructor.
 			FileName = fileName = GetFlasherFileName();
-			SelectFilename = selectedFilename = GetAbsolutePath(fileName);
+			SelectFilename = GetAbsolutePath(fileName);
 
 			
 			
@@ -176,7 +169,7 @@ namespace SeggerManager.Services.Models;
 			}
 
 			// Runs last because it depends on the source paths and HasPexFile set above.
-			GetFlasherPaths(out string flashConfigFile, out string flasherDataFile, out flasherPexFile, out flasherPexDir);
+			GetFlasherPaths(out string flashConfigFile, out string flasherDataFile, out string? flasherPexFile, out string? flasherPexDir);
 			FlasherConfigFile = flashConfigFile;
 			FlasherDataFile = flasherDataFile;
 			FlasherPexFile = flasherPexFile;
