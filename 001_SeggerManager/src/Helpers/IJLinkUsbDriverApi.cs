@@ -12,8 +12,8 @@ internal interface IJLinkUsbDriverApi
 {
 	IReadOnlyList<JLinkUsbDevice> Enumerate();
 	/// <summary>
-	/// The returned bool reports install success; the hash lets the driver file be checked before
-	/// it is used.
+	/// The returned bool is true when a reboot is required, false when installed without one; the
+	/// hash lets the driver file be checked before it is used.
 	/// </summary>
 	Task<bool> InstallAsync(JLinkUsbDevice device, string infPath, string infSha256, CancellationToken token);
 }
